@@ -1,5 +1,5 @@
 using ArasES_Models;
-using Aras.ES.Common;
+using MimeVio.Common;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -132,8 +132,8 @@ namespace ElraBex
 
         public UsersStorage()
         {
-            fieldName = Aras.ES.Common.Utils.MapFieldName("code", "integer", false);
-            queueTypeFieldName = Aras.ES.Common.Utils.MapFieldName("queue_type", "string", false);
+            fieldName = MimeVio.Common.Utils.MapFieldName("code", "integer", false);
+            queueTypeFieldName = MimeVio.Common.Utils.MapFieldName("queue_type", "string", false);
             users = new ConcurrentDictionary<string, int>();
             temporaryUsers = new ConcurrentDictionary<string, int>();
             usersDocuments = new ConcurrentStack<Document>();

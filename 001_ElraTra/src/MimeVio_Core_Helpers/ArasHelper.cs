@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Aras.IOM;
-using MimeVio_Models;
+using ArasES_Models;
 using MimeVio.Common;
 
 namespace ElraBex

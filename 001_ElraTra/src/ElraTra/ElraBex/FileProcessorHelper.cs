@@ -8,7 +8,7 @@ using Aras.IOM;
 using MimeVio_Communicator;
 using MimeVio_Communicator.BAL;
 using MimeVio_Communicator.Helpers;
-using MimeVio_Models;
+using ArasES_Models;
 
 #pragma warning disable S3885 // "Assembly.Load" should be used
 

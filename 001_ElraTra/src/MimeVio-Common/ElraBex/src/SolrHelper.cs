@@ -14,7 +14,7 @@ using MimeVio.Common;
 using MimeVio.Common.VO;
 using MimeVio_Communicator;
 using MimeVio_Communicator.Helpers;
-using MimeVio_Models;
+using ArasES_Models;
 using Aras.IOM;
 
 namespace ElraBex

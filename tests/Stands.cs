@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Aras.IOM;
+using ElraBex;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The stand-ins of one test: a copy of tests/data as the Innovator database, and the Solr stand-in
+    /// (with a file processor of vault V1) on a free port, which the database's ES_SolrUrl points at.
+    /// </summary>
+    public sealed class Stands : IDisposable
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
+        public readonly Delegate Logger;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "aes-" + Guid.NewGuid().ToString("N"));
+        public readonly string DatabasePath;
+        public readonly int Port;
+        public string SolrUrl => string.Format("http://127.0.0.1:{0}/solr/aes", Port);
+        public readonly Innovator Innovator;
+        private Process solr;
+
+        public Stands(bool withFileProcessor = true)
+        {
+            Logger = new Action<string, string, string>((message, method, type) => Log.Enqueue(method + ": " + message));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Directory.CreateDirectory(Path.Combine(Folder, "vault", "FL1"));
+            File.Copy(Path.Combine(Bin, "data", "vault", "FL1", "notes.txt"), Path.Combine(Folder, "vault", "FL1", "notes.txt"));
+            DatabasePath = Path.Combine(Folder, "innovator.xml");
+            File.WriteAllText(DatabasePath, File.ReadAllText(Path.Combine(Bin, "data", "innovator.xml")).Replace("8983", Port.ToString()));
+            HttpServerConnection connection = IomFactory.CreateHttpServerConnection(DatabasePath, "db", "admin", "password");
+            connection.Login();
+            Innovator = IomFactory.CreateInnovator(connection);
+            StartSolr(withFileProcessor);
+        }
+
+        public void StartSolr(bool withFileProcessor = true)
+        {
+            solr = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}{2}", Path.Combine(Bin, "SolrStandIn.exe"), Port, withFileProcessor ? " solr/aes V1 4" : ""))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            solr.StandardOutput.ReadLine();
+        }
+
+        public void StopSolr()
+        {
+            solr.Kill();
+            solr.WaitForExit();
+        }
+
+        public ArasHelper Aras()
+        {
+            return new ArasHelper(Logger, DatabasePath, "db", "admin", "password");
+        }
+
+        public SolrHelper Solr()
+        {
+            return new SolrHelper(Logger, SolrUrl);
+        }
+
+        /// <summary>
+        /// Reads one stored Innovator item.
+        /// </summary>
+        public Item Get(string type, string property, string value)
+        {
+            Item item = Innovator.newItem(type, "get");
+            item.setProperty(property, value);
+            return item.apply();
+        }
+
+        public void Edit(string type, string id, string property, string value)
+        {
+            Item item = Innovator.newItem(type, "edit");
+            item.setID(id);
+            item.setProperty(property, value);
+            Assert.False(item.apply().isError());
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 120)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "Timed out.");
+                Thread.Sleep(200);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!solr.HasExited)
+            {
+                StopSolr();
+            }
+            Directory.Delete(Folder, true);
+        }
+    }
+}
