@@ -48,7 +48,7 @@ namespace Tests
 
         public void StartSolr(bool withFileProcessor = true)
         {
-            solr = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}{2}", Path.Combine(Bin, "SolrStandIn.exe"), Port, withFileProcessor ? " solr/aes V1 4" : ""))
+            solr = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1}{2}", Path.Combine(Bin, "SolrStandIn.exe"), Port, withFileProcessor ? " aes V1 4" : ""))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
