@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Aras.IOM;
+using ArasES_TaskManager;
 using ElraBex;
 using Xunit;
 
@@ -88,6 +89,39 @@ namespace Tests
             item.setID(id);
             item.setProperty(property, value);
             Assert.False(item.apply().isError());
+        }
+
+        public TaskManager Agent()
+        {
+            return new TaskManager(Logger, Aras(), "AGENT", "admin", "hash", "db");
+        }
+
+        public string State(string crawlerId, string property)
+        {
+            return Get("ES_CrawlerState", "source_id", crawlerId).getProperty(property, string.Empty);
+        }
+
+        /// <summary>
+        /// Makes the crawler the agent's only active one, and runs a round of the scheduler, which starts it.
+        /// </summary>
+        public TaskManager Start(string crawlerId)
+        {
+            Edit("ES_Crawler", "CR_CLEAN", "crawler_state", "Inactive");
+            Edit("ES_Crawler", crawlerId, "crawler_state", "Active");
+            CrawlersStates.Instance.Remove(crawlerId);
+            TaskManager agent = Agent();
+            agent.RunRound();
+            return agent;
+        }
+
+        /// <summary>
+        /// Runs the crawler as the scheduler does and waits until its run ends.
+        /// </summary>
+        public TaskManager Run(string crawlerId)
+        {
+            TaskManager agent = Start(crawlerId);
+            WaitFor(() => State(crawlerId, "ca_finish") != string.Empty);
+            return agent;
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 120)

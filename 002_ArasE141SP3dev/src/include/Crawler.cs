@@ -207,7 +207,7 @@ namespace BrivaRen
 					{
 						// we need to check the state again b/c it may be changed since the previous step
 						sCrawlerState = crawlersStates.Get(_sId);
-						if (String.Equals(sCrawlerState, "Resume"))
+						if (!String.Equals(sCrawlerState, "Resume"))
 						{
 							continue;
 						}
