@@ -30,13 +30,17 @@ namespace Tests
         }
 
         [Fact]
-        public void ARoundRunsTheAssignedCrawlerAndUpdatesItsStateAndTheAgentState()
+        public void ARoundRunsTheAssignedCleanerAndUpdatesItsStateAndTheAgentState()
         {
             using (var stands = new Stands())
             {
+                stands.Seed(Stands.Doc("P1", "Part"), Stands.Doc("D1", "Document", "aes_root_ids", "P1"), Stands.Doc("D2", "Document"));
                 CrawlersStates.Instance.Remove("CR_CLEAN");
                 stands.Agent().RunRound();
                 Stands.WaitFor(() => stands.State("CR_CLEAN", "ca_finish") != string.Empty);
+                Assert.Null(stands.Values("D2", "id"));
+                Assert.Equal(new[] { "Document" }, stands.Values("D1", "aes_doc_type"));
+                Assert.Equal(new[] { "Part" }, stands.Values("P1", "aes_doc_type"));
                 Assert.Equal(" ", stands.State("CR_CLEAN", "current_action"));
                 Assert.Equal("1", stands.State("CR_CLEAN", "is_iteration_finished"));
                 Assert.Equal("0", stands.State("CR_CLEAN", "has_errors"));

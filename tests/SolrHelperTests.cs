@@ -14,60 +14,43 @@ namespace Tests
     /// </summary>
     public class SolrHelperTests
     {
-        private static string[] values(Stands stands, SolrHelper solr, string id, string field)
-        {
-            Document document = stands.Aras().GetDocPropValues(solr.GetSolrDocuments(new List<string> { id })).SingleOrDefault();
-            return document == null ? null : document.lstProperties.Where(x => x.Key == field).Select(x => x.Value.ToString()).ToArray();
-        }
-
-        private static Document document(string id, string type, params string[] fields)
-        {
-            var result = new Document(id, "P1", "Q", type, "Part");
-            result.AddProperty("aes_doc_type", type);
-            for (int i = 0; i < fields.Length; i += 2)
-            {
-                result.AddProperty(fields[i], fields[i + 1]);
-            }
-            return result;
-        }
-
         [Fact]
         public void DocumentsAreSetLinkedAndRemoved()
         {
             using (var stands = new Stands())
             {
                 SolrHelper solr = stands.Solr();
-                Assert.True(solr.SendSolrUpdate(document("P1", "Part")));
-                Assert.True(solr.SendSolrUpdate(new List<string> { solr.UpdateSet(document("D1", "Document", "ai_d_s_title", "Old", "ai_d_s_color", "red", "aes_root_ids", "P1", "aes_root_types", "Part"), new List<KeyValuePair<string, object>>()) }));
-                Assert.Equal(new[] { "D1" }, values(stands, solr, "P1", "aes_branch_ids"));
+                Assert.True(solr.SendSolrUpdate(Stands.Doc("P1", "Part")));
+                Assert.True(solr.SendSolrUpdate(new List<string> { solr.UpdateSet(Stands.Doc("D1", "Document", "ai_d_s_title", "Old", "ai_d_s_color", "red", "aes_root_ids", "P1", "aes_root_types", "Part"), new List<KeyValuePair<string, object>>()) }));
+                Assert.Equal(new[] { "D1" }, stands.Values("P1", "aes_branch_ids"));
 
                 var oldProperties = stands.Aras().GetDocPropValues(solr.GetSolrDocuments(new List<string> { "D1" })).Single().lstProperties;
-                Assert.True(solr.SendSolrUpdate(new List<string> { solr.UpdateSet(document("D1", "Document", "ai_d_s_title", "New", "aes_root_types", "Part"), oldProperties) }));
-                Assert.Equal(new[] { "New" }, values(stands, solr, "D1", "ai_d_s_title"));
-                Assert.Empty(values(stands, solr, "D1", "ai_d_s_color"));
-                Assert.Equal(new[] { "Part" }, values(stands, solr, "D1", "aes_root_types"));
-                Assert.Equal(new[] { "P1" }, values(stands, solr, "D1", "aes_root_ids"));
+                Assert.True(solr.SendSolrUpdate(new List<string> { solr.UpdateSet(Stands.Doc("D1", "Document", "ai_d_s_title", "New", "aes_root_types", "Part"), oldProperties) }));
+                Assert.Equal(new[] { "New" }, stands.Values("D1", "ai_d_s_title"));
+                Assert.Empty(stands.Values("D1", "ai_d_s_color"));
+                Assert.Equal(new[] { "Part" }, stands.Values("D1", "aes_root_types"));
+                Assert.Equal(new[] { "P1" }, stands.Values("D1", "aes_root_ids"));
 
                 Assert.Empty(solr.UpdateAdd("P1", "aes_branch_ids", "D1"));
                 Assert.True(solr.SendSolrUpdate(new List<string> { solr.AddRoot(new Document("D2", "P1", "Q", string.Empty, "Part")) }));
-                Assert.Equal(new[] { "P1" }, values(stands, solr, "D2", "aes_root_ids"));
-                Assert.Equal(new[] { "D1", "D2" }, values(stands, solr, "P1", "aes_branch_ids"));
+                Assert.Equal(new[] { "P1" }, stands.Values("D2", "aes_root_ids"));
+                Assert.Equal(new[] { "D1", "D2" }, stands.Values("P1", "aes_branch_ids"));
                 Assert.True(solr.SendSolrUpdate(new List<string> { solr.DeleteRoot(new Document("D2", "P1", "Q", string.Empty, "Part")) }));
-                Assert.Empty(values(stands, solr, "D2", "aes_root_ids"));
+                Assert.Empty(stands.Values("D2", "aes_root_ids"));
 
                 Assert.True(solr.SendSolrDelete(new List<string> { solr.Delete(new Document("D1")) }));
-                Assert.Null(values(stands, solr, "D1", "id"));
-                Assert.Equal(new[] { "D2" }, values(stands, solr, "P1", "aes_branch_ids"));
+                Assert.Null(stands.Values("D1", "id"));
+                Assert.Equal(new[] { "D2" }, stands.Values("P1", "aes_branch_ids"));
 
                 var permissions = new Document("P1");
                 permissions.AddProperty("aes_can_disc", 5);
                 Assert.True(solr.SendSolrUpdate(solr.ResetPermissions(permissions)));
-                Assert.Equal(new[] { "5" }, values(stands, solr, "P1", "aes_can_disc"));
-                Assert.Equal(new[] { "Part" }, values(stands, solr, "P1", "aes_doc_type"));
+                Assert.Equal(new[] { "5" }, stands.Values("P1", "aes_can_disc"));
+                Assert.Equal(new[] { "Part" }, stands.Values("P1", "aes_doc_type"));
 
                 solr.Delete("P1");
                 Assert.True(solr.SendSolrDelete());
-                Assert.Null(values(stands, solr, "P1", "id"));
+                Assert.Null(stands.Values("P1", "id"));
             }
         }
 
@@ -77,8 +60,8 @@ namespace Tests
             using (var stands = new Stands())
             {
                 SolrHelper solr = stands.Solr();
-                foreach (var item in new[] { document("P1", "Part", "aes_branch_ids", "D1"), document("P2", "Part"), document("P3", "Part"),
-                    document("D1", "Document", "aes_root_ids", "P1"), document("D2", "Document") })
+                foreach (var item in new[] { Stands.Doc("P1", "Part", "aes_branch_ids", "D1"), Stands.Doc("P2", "Part"), Stands.Doc("P3", "Part"),
+                    Stands.Doc("D1", "Document", "aes_root_ids", "P1"), Stands.Doc("D2", "Document") })
                 {
                     solr.UpdateSet(item.sId, item.lstProperties);
                 }
@@ -175,7 +158,7 @@ namespace Tests
                 Assert.Equal(new[] { 1, 2 }, groups.Select(x => x.Code).OrderBy(x => x));
                 Assert.Equal(new[] { 0, 1 }, groups.Single(x => x.Code == 1).Users);
 
-                Assert.True(solr.SendSolrUpdate(solr.ResetPermissions(document("P1", "Part", "aes_can_disc", "1"))));
+                Assert.True(solr.SendSolrUpdate(solr.ResetPermissions(Stands.Doc("P1", "Part", "aes_can_disc", "1"))));
                 List<UserGroup> obsolete = solr.GetObsoleteUserGroups(groups);
                 Assert.Equal(new[] { 2 }, obsolete.Select(x => x.Code));
                 solr.RemoveUserGroups(obsolete);
@@ -192,7 +175,7 @@ namespace Tests
                 Assert.True(solr.bIsReady);
                 stands.StopSolr();
                 Assert.False(solr.bIsReady);
-                Assert.False(solr.SendSolrUpdate(document("P1", "Part")));
+                Assert.False(solr.SendSolrUpdate(Stands.Doc("P1", "Part")));
                 Assert.Contains(stands.Log, x => x.StartsWith("sendQuery: "));
                 Assert.Contains("bIsReady: Waiting for connection with Solr Cluster Service.", stands.Log);
             }
@@ -217,12 +200,12 @@ namespace Tests
                     new IndexedQueueRecord { IndexedId = "FL1", IndexedType = "File", Status = Statuses.NotStarted }
                 });
                 Assert.True(solr.SendSolrUpdate());
-                Document file = document("FL1", "File", "ai_s_s_filename_short", "notes");
+                Document file = Stands.Doc("FL1", "File", "ai_s_s_filename_short", "notes");
                 file.sFilePath = new Uri(Path.Combine(stands.Folder, "vault", "FL1", "notes.txt")).AbsoluteUri;
                 file.sFileName = "notes.txt";
                 Assert.Equal(0, helper.AddFile(file, processor.Url));
-                Assert.Equal(new[] { "Torque values for the bolt assembly.\n" }, values(stands, solr, "FL1", "content"));
-                Assert.Equal(new[] { "notes" }, values(stands, solr, "FL1", "ai_s_s_filename_short"));
+                Assert.Equal(new[] { "Torque values for the bolt assembly.\n" }, stands.Values("FL1", "content"));
+                Assert.Equal(new[] { "notes" }, stands.Values("FL1", "ai_s_s_filename_short"));
                 Assert.Equal(Statuses.NotStarted, solr.QueueRecordsExist(new List<string> { "FL1" }).Single().Status);
 
                 Assert.Equal(-1, helper.AddFile(new Document("FL2"), processor.Url));

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Aras.IOM;
+using ArasES_Models;
 using ArasES_TaskManager;
 using ElraBex;
 using Xunit;
@@ -71,6 +74,39 @@ namespace Tests
         public SolrHelper Solr()
         {
             return new SolrHelper(Logger, SolrUrl);
+        }
+
+        /// <summary>
+        /// A document of the type, its root P1 and the fields given as name, value pairs.
+        /// </summary>
+        public static Document Doc(string id, string type, params string[] fields)
+        {
+            var result = new Document(id, "P1", "Q", type, "Part");
+            result.AddProperty("aes_doc_type", type);
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                result.AddProperty(fields[i], fields[i + 1]);
+            }
+            return result;
+        }
+
+        public void Seed(params Document[] documents)
+        {
+            SolrHelper solr = Solr();
+            foreach (var document in documents)
+            {
+                solr.UpdateSet(document.sId, document.lstProperties);
+            }
+            Assert.True(solr.SendSolrUpdate());
+        }
+
+        /// <summary>
+        /// The values of a field of a Solr document, or null when there is no such document.
+        /// </summary>
+        public string[] Values(string id, string field)
+        {
+            Document document = Aras().GetDocPropValues(Solr().GetSolrDocuments(new List<string> { id })).SingleOrDefault();
+            return document?.lstProperties.Where(x => x.Key == field).Select(x => x.Value.ToString()).ToArray();
         }
 
         /// <summary>

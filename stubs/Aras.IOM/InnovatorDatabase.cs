@@ -199,11 +199,19 @@ namespace Aras.IOM
 		}
 
 		/// <summary>
-		/// A copy of the stored item with the property items and relationships that the request asks for.
+		/// A copy of the stored item with the selected properties, and the property items and relationships that the request asks for.
 		/// </summary>
 		private XmlElement fill(XmlElement item, XmlElement request)
 		{
 			var copy = (XmlElement)item.CloneNode(true);
+			var select = request.GetAttribute("select").Split(',').Select(x => x.Trim()).ToList();
+			if (request.HasAttribute("select") && !select.Contains("*"))
+			{
+				foreach (var property in copy.ChildNodes.OfType<XmlElement>().Where(x => !select.Contains(x.Name)).ToList())
+				{
+					copy.RemoveChild(property);
+				}
+			}
 			foreach (XmlElement property in request.ChildNodes.OfType<XmlElement>().Where(x => x.Name != "Relationships" && x["Item"] != null))
 			{
 				XmlElement query = property["Item"];

@@ -52,8 +52,8 @@ namespace ArasES_TaskManager
             {
                 if (!string.IsNullOrEmpty(scenario.sNextAction))
                 {
-                    _crawlersStates.Set(scenario.Id, scenario.sNextAction);
                     _arasHelper.ImmediatelyUpdateCrawlerState(scenario.Id, scenario.sNextAction, CrawlersStates.CrawlerStateEmpty);
+                    _crawlersStates.Set(scenario.Id, scenario.sNextAction);
                 }
 
                 string sState = _crawlersStates.Get(scenario.Id);

@@ -389,7 +389,7 @@ namespace BrivaRen
                     {
                         ctx.solrQueueHelper.UpdateQueueRecord(new IndexedQueueRecord(queueRecord.Id)
                         {
-                            Status = IndexedQueueRecord.Statuses.InProgress
+                            Status = IndexedQueueRecord.Statuses.NotStarted
                         });
                     }
 

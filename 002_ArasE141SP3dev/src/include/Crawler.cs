@@ -150,7 +150,7 @@ namespace BrivaRen
 
 		protected void waitForProcessingCompletion()
 		{
-			while (_iCountToProcess > _iCountOfProcessed)
+			while (_iCountToProcess > _iCountOfProcessed && _bIsRunning)
 			{
 				AppSleep.ForSeconds(CheckThreadPeriod);
 			}
