@@ -13,7 +13,6 @@ namespace Aras.IOM
 {
 	public enum UrlType
 	{
-		None,
 		SecurityToken
 	}
 
@@ -80,15 +79,12 @@ namespace Aras.IOM
 			return new Item(this);
 		}
 
-		public Item newItem(string itemTypeName, string action = null)
+		public Item newItem(string itemTypeName, string action)
 		{
 			var item = new Item(this);
 			item.loadAML("<Item/>");
 			item.setAttribute("type", itemTypeName);
-			if (action != null)
-			{
-				item.setAttribute("action", action);
-			}
+			item.setAttribute("action", action);
 			return item;
 		}
 

@@ -86,11 +86,6 @@ namespace Aras.IOM
 			node.SetAttribute(name, value);
 		}
 
-		public string getAttribute(string name)
-		{
-			return node.GetAttribute(name);
-		}
-
 		public void setID(string id)
 		{
 			setAttribute("id", id);
