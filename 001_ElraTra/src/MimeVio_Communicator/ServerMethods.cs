@@ -86,6 +86,13 @@ namespace MimeVio_Communicator
 			return field.Name == "arr" ? field.Elements().Select(x => x.Value) : new[] { field.Value };
 		}
 
+		private static Item load(XElement aml)
+		{
+			Item item = ResponseHelper.CreateEmptyItem();
+			item.loadAML(aml.ToString());
+			return item;
+		}
+
 		/// <summary>
 		/// An Item with a ResultItem per document, each with a Property per field (value_type "array" for several values).
 		/// </summary>
@@ -103,9 +110,7 @@ namespace MimeVio_Communicator
 							: new XElement("Item", new XAttribute("type", "Property"),
 								new XElement("name", (string)field.Attribute("name")),
 								new XElement("value", field.Value))))))));
-			Item item = ResponseHelper.CreateEmptyItem();
-			item.loadAML(result.ToString());
-			return item;
+			return load(result);
 		}
 
 		#endregion
@@ -211,9 +216,7 @@ namespace MimeVio_Communicator
 				new XElement("Relationships", documents(response).Select(document =>
 					new XElement("Item", new XAttribute("type", "FileProcessor"),
 						fields.Select(x => new XElement(x.Key, fieldValues(document, x.Value).FirstOrDefault()))))));
-			Item item = ResponseHelper.CreateEmptyItem();
-			item.loadAML(result.ToString());
-			return item;
+			return load(result);
 		}
 
 		/// <summary>
