@@ -105,6 +105,7 @@ namespace Tests
                 Assert.Equal("P1", records[1].RootId);
                 aras.RemoveQueueRecords(records);
                 Assert.Empty(aras.GetQueueRecords());
+                Assert.True(aras.IndexItems("Document", new List<string> { "D1" }));
             }
         }
 

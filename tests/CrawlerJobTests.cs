@@ -80,6 +80,21 @@ namespace Tests
         }
 
         [Fact]
+        public void WhenSolrRefusesUpdatesTheQueueAndItemCrawlersEndTheirRuns()
+        {
+            using (var stands = new Stands())
+            {
+                var outdated = record("P7", "Part", Statuses.InProgress, OperationTypes.Add);
+                outdated.StartedOn = DateTime.UtcNow.AddHours(-2);
+                queue(stands, outdated, record("P4", "Part", Statuses.Preparing, OperationTypes.Add), record("P9", "Part", Statuses.NotStarted, OperationTypes.Add, "P9"));
+                stands.RefuseSolrUpdates();
+                stands.Run("CR_QUEUE");
+                stands.Run("CR_ITEM");
+                Assert.Equal(new[] { "P4 Part P1 Preparing Add", "P7 Part P1 InProgress Add", "P9 Part P9 NotStarted Add" }, queued(stands, "P4", "P7", "P9"));
+            }
+        }
+
+        [Fact]
         public void TheItemCrawlerAddsUpdatesLinksAndRemovesDocuments()
         {
             using (var stands = new Stands())

@@ -49,6 +49,8 @@ namespace Tests
 
             List<Document> documents = users.FlushUsersDocuments();
             Assert.Equal(new[] { "U2", "U3" }, documents.Select(x => x.sId).OrderBy(x => x));
+            Assert.Equal(9, users.TryCalcNewCode("U3"));
+            Assert.Equal(new[] { "U3" }, users.FlushUsersDocuments().Select(x => x.sId));
             Assert.Contains(new KeyValuePair<string, object>("ai_d_i_code", 9), documents.First(x => x.sId == "U3").lstProperties);
             users.PushTempUsers(documents);
             Assert.Equal(9, users.GetCode("U3"));
@@ -124,14 +126,15 @@ namespace Tests
         {
             using (var stands = new Stands())
             {
+                var configuration = new SearchConfiguration(stands.Aras());
                 Func<string, List<string>> itemTypes = value => ItemTypesCrawler.ItemTypes(new WorkflowContext
                 {
                     workflowData = new Dictionary<string, string> { { "ItemTypes", value } },
-                    searchConfiguration = new SearchConfiguration(stands.Aras())
+                    searchConfiguration = configuration
                 });
-                Assert.Equal(new[] { "Part", "Document", "File" }, itemTypes("*"));
                 Assert.Equal(new[] { "Part", "Task" }, itemTypes("Part,Task"));
                 Assert.Equal(new[] { "Part" }, itemTypes("-Document,File"));
+                Assert.Equal(new[] { "Part", "Document", "File" }, itemTypes("*"));
             }
         }
     }

@@ -2,8 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using ArasES_Models;
 using ElraBex;
+using MimeVio.Common.VO;
+using MimeVio_Communicator;
+using MimeVio_Communicator.Helpers;
 using Xunit;
 using static ArasES_Models.IndexedQueueRecord;
 
@@ -30,6 +36,10 @@ namespace Tests
                 Assert.Empty(stands.Values("D1", "ai_d_s_color"));
                 Assert.Equal(new[] { "Part" }, stands.Values("D1", "aes_root_types"));
                 Assert.Equal(new[] { "P1" }, stands.Values("D1", "aes_root_ids"));
+                solr.UpdateSet("D1", Stands.Doc("D1", "Document", "ai_d_s_title", "Older").lstProperties);
+                solr.UpdateSet("D1", Stands.Doc("D1", "Document", "ai_d_s_title", "Newest").lstProperties);
+                Assert.True(solr.SendSolrUpdate());
+                Assert.Equal(new[] { "Newest" }, stands.Values("D1", "ai_d_s_title"));
 
                 Assert.Empty(solr.UpdateAdd("P1", "aes_branch_ids", "D1"));
                 Assert.True(solr.SendSolrUpdate(new List<string> { solr.AddRoot(new Document("D2", "P1", "Q", string.Empty, "Part")) }));
@@ -76,6 +86,10 @@ namespace Tests
                 var secondPage = stands.Aras().GetDocPropValues(solr.GetSolrDocuments(string.Empty, filter, "id", 2, 2));
                 Assert.Equal(new[] { "P1", "P2", "P3" }, firstPage.Concat(secondPage).Select(x => x.sId));
                 Assert.Empty(secondPage[0].lstProperties);
+                var facet = new Facet { Name = "aes_doc_type" };
+                facet.AddValue("Part", 0, false);
+                Assert.Equal(5, ResponseHelper.GetResultItems(ServerMethods.AgentSearch(new Uri(stands.SolrUrl), "aes_doc_type:[* TO *]", new List<Facet> { facet }, "id", 10, 0)).getItemCount());
+                Assert.Equal(0, ResponseHelper.GetResultItems(ServerMethods.AgentSearch(new Uri(stands.SolrUrl), new List<string>(), "id", 0, 10, "id")).getItemCount());
 
                 Assert.Equal(1, solr.RemoveItemsWithoutRoot("Document"));
                 Assert.Equal(new[] { "D1" }, solr.QueryByField("aes_doc_type", "Document"));
@@ -149,6 +163,8 @@ namespace Tests
                 Func<int, Dictionary<string, int>> page = start => ArasHelper.GetUsersFromItem(solr.GetUsers(users.QueueTypeFieldName, users.CodeFieldName, 2, start), users.CodeFieldName);
                 Assert.Equal(new Dictionary<string, int> { { "U1", 0 }, { "U2", 1 } }, page(0));
                 Assert.Equal(new Dictionary<string, int> { { "U3", 2 } }, page(2));
+                Assert.Equal(3, users.TryCalcNewCode("U4"));
+                Assert.Equal(4, users.NewCode("U5"));
 
                 var used = new UserGroup(1, new List<int> { 0, 1 });
                 var unused = new UserGroup(2, new List<int> { 2 });
@@ -167,17 +183,32 @@ namespace Tests
         }
 
         [Fact]
-        public void AStoppedSolrIsNotReadyAndItsUpdatesFail()
+        public void AStoppedSolrIsNotReadyItsUpdatesFailAndThePendingOnesWait()
         {
             using (var stands = new Stands())
             {
                 SolrHelper solr = stands.Solr();
+                var users = new UsersStorage();
+                users.Init(solr);
                 Assert.True(solr.bIsReady);
                 stands.StopSolr();
                 Assert.False(solr.bIsReady);
                 Assert.False(solr.SendSolrUpdate(Stands.Doc("P1", "Part")));
                 Assert.Contains(stands.Log, x => x.StartsWith("sendQuery: "));
                 Assert.Contains("bIsReady: Waiting for connection with Solr Cluster Service.", stands.Log);
+                Assert.Throws<FieldAccessException>(() => users.NewCode("U1"));
+                Assert.Equal(-1, users.GetCode("U1"));
+
+                solr.UpdateSet("P2", Stands.Doc("P2", "Part").lstProperties);
+                solr.Delete("P3");
+                Assert.False(solr.SendSolrUpdate());
+                Assert.False(solr.SendSolrDelete());
+                stands.StartSolr();
+                Assert.True(solr.SendSolrUpdate(Stands.Doc("P3", "Part")));
+                Assert.True(solr.SendSolrUpdate());
+                Assert.True(solr.SendSolrDelete());
+                Assert.Equal(new[] { "Part" }, stands.Values("P2", "aes_doc_type"));
+                Assert.Null(stands.Values("P3", "id"));
             }
         }
 
@@ -209,6 +240,25 @@ namespace Tests
                 Assert.Equal(Statuses.NotStarted, solr.QueueRecordsExist(new List<string> { "FL1" }).Single().Status);
 
                 Assert.Equal(-1, helper.AddFile(new Document("FL2"), processor.Url));
+
+                var url = new Uri(string.Format("http://127.0.0.1:{0}/", Stands.FreePort()));
+                var listener = new HttpListener();
+                listener.Prefixes.Add(url.ToString());
+                listener.Start();
+                string body = null;
+                var answer = Task.Run(() =>
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    byte[] bytes = Encoding.UTF8.GetBytes("<response><int name=\"load\">1</int></response>");
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                });
+                Assert.Equal(1, new FileProcessorHelper(stands.Logger, stands.SolrUrl, "admin", "Secret-Hash", "db").AddFile(file, url));
+                answer.Wait();
+                listener.Stop();
+                Assert.DoesNotContain("admin", body);
+                Assert.DoesNotContain("Secret-Hash", body);
                 stands.StopSolr();
                 Assert.Equal(-1, helper.GetFileProcessorStatus(processor.Url));
             }

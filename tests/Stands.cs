@@ -32,14 +32,12 @@ namespace Tests
         public string SolrUrl => string.Format("http://127.0.0.1:{0}/solr/aes", Port);
         public readonly Innovator Innovator;
         private Process solr;
+        private HttpListener proxy;
 
         public Stands(bool withFileProcessor = true)
         {
             Logger = new Action<string, string, string>((message, method, type) => Log.Enqueue(method + ": " + message));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             Directory.CreateDirectory(Path.Combine(Folder, "vault", "FL1"));
             File.Copy(Path.Combine(Bin, "data", "vault", "FL1", "notes.txt"), Path.Combine(Folder, "vault", "FL1", "notes.txt"));
             DatabasePath = Path.Combine(Folder, "innovator.xml");
@@ -48,6 +46,68 @@ namespace Tests
             connection.Login();
             Innovator = IomFactory.CreateInnovator(connection);
             StartSolr(withFileProcessor);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Points ES_SolrUrl at a proxy of the Solr stand-in that refuses every update and passes on the rest.
+        /// </summary>
+        public void RefuseSolrUpdates()
+        {
+            string url = string.Format("http://127.0.0.1:{0}/", FreePort());
+            proxy = new HttpListener();
+            proxy.Prefixes.Add(url);
+            proxy.Start();
+            new Thread(() =>
+            {
+                HttpListenerContext context;
+                while ((context = next(proxy)) != null)
+                {
+                    byte[] answer = new byte[0];
+                    string target = string.Format("http://127.0.0.1:{0}{1}", Port, context.Request.Url.PathAndQuery);
+                    context.Response.StatusCode = 500;
+                    try
+                    {
+                        using (var client = new WebClient())
+                        {
+                            client.Headers[HttpRequestHeader.ContentType] = context.Request.ContentType;
+                            if (!context.Request.Url.AbsolutePath.EndsWith("/update"))
+                            {
+                                answer = context.Request.HttpMethod == "POST"
+                                    ? client.UploadData(target, new BinaryReader(context.Request.InputStream).ReadBytes((int)context.Request.ContentLength64))
+                                    : client.DownloadData(target);
+                                context.Response.StatusCode = 200;
+                            }
+                        }
+                    }
+                    catch (WebException)
+                    {
+                    }
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            Edit("Variable", "VAR1", "value", url + "solr/aes");
+        }
+
+        private static HttpListenerContext next(HttpListener listener)
+        {
+            try
+            {
+                return listener.GetContext();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         public void StartSolr(bool withFileProcessor = true)
@@ -176,6 +236,7 @@ namespace Tests
             {
                 StopSolr();
             }
+            proxy?.Close();
             Directory.Delete(Folder, true);
         }
     }

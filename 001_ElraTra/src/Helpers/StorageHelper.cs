@@ -77,11 +77,16 @@ namespace ElraBex
 
         public UserGroup GetGroupById(int id)
         {
-            UserGroup group = UserGroups.FirstOrDefault(x => x.Code == id);
+            UserGroup group;
 
-            if (group != null)
+            lock (lockObject)
             {
-                group.IsActive = true;
+                group = UserGroups.FirstOrDefault(x => x.Code == id);
+
+                if (group != null)
+                {
+                    group.IsActive = true;
+                }
             }
 
             return group;
@@ -155,13 +160,17 @@ namespace ElraBex
                 if (newCode < 0)
                 {
                     bool result = false;
-                    if (users.TryAdd(id, topCodeValue + 1))
+                    if (users.TryAdd(id, topCodeValue + temporaryUsers.Count + 1))
                     {
                         newCode = users[id];
                         Document doc = new Document(id);
                         doc.AddProperty(queueTypeFieldName, "UserRecord");
                         doc.AddProperty(fieldName, newCode);
                         result = solrQueueHelper.SendSolrUpdate(doc);
+                        if (!result)
+                        {
+                            users.TryRemove(id, out newCode);
+                        }
                     }
 
                     if (result)
@@ -205,7 +214,7 @@ namespace ElraBex
                 if (code >= 0)
                     return code;
 
-                if (temporaryUsers.TryAdd(id, topCodeValue + temporaryUsers.Count + 1))
+                if (temporaryUsers.TryGetValue(id, out code) || temporaryUsers.TryAdd(id, topCodeValue + temporaryUsers.Count + 1))
                 {
                     code = temporaryUsers[id];
                     Document doc = new Document(id);
@@ -226,20 +235,23 @@ namespace ElraBex
         {
             Helper.ThrowIfNull(documents, nameof(documents));
 
-            foreach (var doc in documents)
+            lock (lockObject)
             {
-                int code;
-                if (!temporaryUsers.TryRemove(doc.sId, out code))
+                foreach (var doc in documents)
                 {
-                    throw new FieldAccessException("temporaryUsers");
-                }
-                if (users.TryAdd(doc.sId, code))
-                {
-                    topCodeValue++;
-                }
-                else
-                {
-                    throw new FieldAccessException("users");
+                    int code;
+                    if (!temporaryUsers.TryRemove(doc.sId, out code))
+                    {
+                        throw new FieldAccessException("temporaryUsers");
+                    }
+                    if (users.TryAdd(doc.sId, code))
+                    {
+                        topCodeValue++;
+                    }
+                    else
+                    {
+                        throw new FieldAccessException("users");
+                    }
                 }
             }
         }

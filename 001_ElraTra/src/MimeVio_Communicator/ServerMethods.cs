@@ -143,6 +143,10 @@ namespace MimeVio_Communicator
 		/// </summary>
 		public static Item AgentSearch(Uri url, List<string> values, string fieldName, int start, int rows, string fieldList)
 		{
+			if (values.Count == 0)
+			{
+				return ResponseHelper.CreateEmptyItem();
+			}
 			return toItem(select(url, anyOf(fieldName, values), Enumerable.Empty<string>(), fieldList, rows, start));
 		}
 
@@ -159,7 +163,7 @@ namespace MimeVio_Communicator
 		/// </summary>
 		public static Item AgentSearch(Uri url, string query, List<Facet> facets, string fieldList, int rows, int start)
 		{
-			return toItem(select(url, query, facets.Select(x => anyOf(x.Name, x.Values.Where(y => y.Selected).Select(y => y.Value))), fieldList, rows, start));
+			return toItem(select(url, query, facets.Where(x => x.Values.Any(y => y.Selected)).Select(x => anyOf(x.Name, x.Values.Where(y => y.Selected).Select(y => y.Value))), fieldList, rows, start));
 		}
 
 		/// <summary>
@@ -221,6 +225,7 @@ namespace MimeVio_Communicator
 
 		/// <summary>
 		/// Sends a file to a file processor, which reads it from its URL and puts its text and the document's fields into Solr.
+		/// The file's URL carries its own security token, so the login and the password hash are not sent over plain HTTP.
 		/// </summary>
 		/// <returns>The processor's load.</returns>
 		public static int UploadFileTika(Uri url, string filePath, string fileName, string id, string vaultId, string metadataPrefix,
@@ -234,8 +239,6 @@ namespace MimeVio_Communicator
 				new KeyValuePair<string, string>("vault_id", vaultId),
 				new KeyValuePair<string, string>("uprefix", metadataPrefix),
 				new KeyValuePair<string, string>("fmap.content", contentFieldName),
-				new KeyValuePair<string, string>("aras.user", login),
-				new KeyValuePair<string, string>("aras.password", passwordHash),
 				new KeyValuePair<string, string>("aras.database", database)
 			};
 			parameters.AddRange(properties.Select(x => new KeyValuePair<string, string>("literal." + x.Key, Convert.ToString(x.Value, CultureInfo.InvariantCulture))));

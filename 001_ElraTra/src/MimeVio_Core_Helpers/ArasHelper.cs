@@ -332,7 +332,10 @@ namespace ElraBex
                 {
                     Item result = inn.applyMethod(sMethodName, sXmlParams);
                     bIsExceptionRaised = isConnectionError(result);
-                    return result;
+                    if (!bIsExceptionRaised)
+                    {
+                        return result;
+                    }
                 }
                 catch (System.Net.WebException webException)
                 {
@@ -524,7 +527,10 @@ namespace ElraBex
                 itmProperties.setAttribute("select", "id,name,data_type,data_source");
                 itmProperties.setProperty("source_id", sItemTypeId);
                 itmProperties.setAttribute("where", string.Format(_sPropertyPattern, sbPropertyNames.ToString().TrimEnd(',')));
-                itmProperties = applyItem(itmProperties);
+                if (iIndexdedPropertiesCount > 0)
+                {
+                    itmProperties = applyItem(itmProperties);
+                }
 
                 if (!isError(itmProperties))
                 {
@@ -1312,7 +1318,7 @@ namespace ElraBex
             itmIndexHandler.setProperty("itemType", indexedType);
             itmIndexHandler.setProperty("ids", string.Join(",", string.Join(",", ids)));
             itmIndexHandler = applyItem(itmIndexHandler);
-            return isError(itmIndexHandler);
+            return !isError(itmIndexHandler);
         }
 
         public List<Document> GetPermissions(string itemType, int page, int pageSize, string idlist = null)

@@ -26,6 +26,7 @@ namespace ArasES_TaskManager
         private readonly string _sPasswordHash;
         private readonly string _sDatabase;
         private readonly Dictionary<string, Thread> _dictThreads;
+        private string _sSolrUrl;
 
         public TaskManager(Delegate logger, ArasHelper arasHelper, string sAgentId, string sLogin, string sPasswordHash, string sDatabase)
         {
@@ -46,6 +47,16 @@ namespace ArasES_TaskManager
             string sSolrUrl = _arasHelper.GetVariableValue(ArasHelper.UrlVariableName);
             var fileProcessorHelper = new FileProcessorHelper(_logger, sSolrUrl, _sLogin, _sPasswordHash, _sDatabase);
             FileProcessorsStorage.Instance.Reload(new SolrHelper(_logger, sSolrUrl), fileProcessorHelper);
+
+            // the shared storages keep a Solr helper of their own, which no crawler's start replaces
+            if (sSolrUrl != _sSolrUrl)
+            {
+                _sSolrUrl = sSolrUrl;
+                var storageHelper = new SolrHelper(_logger, sSolrUrl);
+                IndexLog.Instance.Init(storageHelper);
+                UsersStorage.Instance.Init(storageHelper);
+                UserGroupsStorage.Instance.Init(storageHelper);
+            }
 
             List<ScenarioElement> lstScenarios = _arasHelper.GetAgentScenarios(_sAgentId);
             foreach (var scenario in lstScenarios)
@@ -103,9 +114,6 @@ namespace ArasES_TaskManager
                 searchConfiguration = new SearchConfiguration(_arasHelper),
                 fileProcessorHelper = fileProcessorHelper
             };
-            IndexLog.Instance.Init(context.solrQueueHelper);
-            UsersStorage.Instance.Init(context.solrQueueHelper);
-            UserGroupsStorage.Instance.Init(context.solrHelper);
             return context;
         }
 

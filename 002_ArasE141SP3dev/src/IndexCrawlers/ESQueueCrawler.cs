@@ -349,7 +349,10 @@ namespace BrivaRen
                         });
                     }
 
-                    ctx.solrQueueHelper.SendSolrUpdate();
+                    if (!ctx.solrQueueHelper.SendSolrUpdate())
+                    {
+                        break;
+                    }
                 }
             } while (queueItems.Count > 0);
         }
@@ -393,7 +396,10 @@ namespace BrivaRen
                         });
                     }
 
-                    ctx.solrQueueHelper.SendSolrUpdate();
+                    if (!ctx.solrQueueHelper.SendSolrUpdate())
+                    {
+                        break;
+                    }
                 }
             } while (queueItems.Count > 0);
         }

@@ -267,7 +267,7 @@ namespace BrivaRen
 					iIndexOfExceptionChar++;
 					sItemTypes = sItemTypes.Substring(iIndexOfExceptionChar, sItemTypes.Length - iIndexOfExceptionChar);
 					List<string> lstIncorrectItemTypes = new List<string>(sItemTypes.Split(chValueSeparatorSymbol));
-					lstItemTypesToProcess = workflowContext.searchConfiguration.lstItemTypes;
+					lstItemTypesToProcess = new List<string>(workflowContext.searchConfiguration.lstItemTypes);
 					lstItemTypesToProcess.RemoveAll(delegate (string x) { return lstIncorrectItemTypes.Contains(x); });
 				}
 				else

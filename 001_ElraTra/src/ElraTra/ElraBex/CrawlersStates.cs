@@ -126,16 +126,13 @@ namespace ElraBex
 		/// <param name="dtStart">Date and time when monitoring thread was started first time or resumed from the pause.</param>
 		public void Set(string sCrawlerId, string sCurrentAction, DateTime? dtStart = null)
 		{
-            if (!_dictCrawlers.ContainsKey(sCrawlerId))
-            {
-                _dictCrawlers.TryAdd(sCrawlerId, new CrawlerProperties());
-            }
+            CrawlerProperties properties = _dictCrawlers.GetOrAdd(sCrawlerId, x => new CrawlerProperties());
 
-            _dictCrawlers[sCrawlerId].SetAction(sCurrentAction);
+            properties.SetAction(sCurrentAction);
 
             if (dtStart != null)
             {
-                _dictCrawlers[sCrawlerId].SetStartDate(dtStart);
+                properties.SetStartDate(dtStart);
             }
         }
 
@@ -146,12 +143,13 @@ namespace ElraBex
 		/// <returns>Current action.</returns>
 		public string Get(string sCrawlerId)
 		{
-            if (!_dictCrawlers.ContainsKey(sCrawlerId))
+            CrawlerProperties properties;
+            if (!_dictCrawlers.TryGetValue(sCrawlerId, out properties))
             {
                 return CrawlerStateNew;
             }
 
-			return _dictCrawlers[sCrawlerId].sAction;
+			return properties.sAction;
 		}
 
 		/// <summary>
@@ -161,12 +159,13 @@ namespace ElraBex
 		/// <returns>Start time, or null if not set.</returns>
 		public DateTime? GetStartTime(string sCrawlerId)
 		{
-            if (!_dictCrawlers.ContainsKey(sCrawlerId))
+            CrawlerProperties properties;
+            if (!_dictCrawlers.TryGetValue(sCrawlerId, out properties))
             {
                 return null;
             }
 
-            return _dictCrawlers[sCrawlerId].dtStart;
+            return properties.dtStart;
 		}
 
 		/// <summary>

@@ -102,7 +102,7 @@ namespace ElraBex
 			{
 				try
 				{
-					return ServerMethods.Ping(new Uri(solrURL.OriginalString.Replace(collectionName, string.Empty)), collectionName);
+					return ServerMethods.Ping(new Uri(solrURL.GetLeftPart(UriPartial.Authority)), collectionName);
 				}
 				catch (Exception)
 				{
@@ -299,8 +299,12 @@ namespace ElraBex
 				{
 					var docs = new string[lstDocuments.Count];
 					lstDocuments.TryPopRange(docs);
-					
+					Array.Reverse(docs);
 		  bResult = SendSolrUpdate(string.Join(string.Empty, docs), docs.Length);
+					if (!bResult)
+					{
+						lstDocuments.PushRange(docs);
+					}
 				}
 			}
 			catch (Exception exception)
@@ -368,6 +372,10 @@ namespace ElraBex
 					writeLogMsg(string.Format(sStartedDeleteCommitPattern, docs.Length));
 					bSuccess = sendQuery(string.Format(sDeleteXmlPattern, string.Join(string.Empty, docs)));
 					writeLogMsg(string.Format(sFinishedDeleteCommitPattern, docs.Length, bSuccess));
+					if (!bSuccess)
+					{
+						lstDocumentsToRemove.PushRange(docs);
+					}
 				}
 			}
 			catch (Exception exception)

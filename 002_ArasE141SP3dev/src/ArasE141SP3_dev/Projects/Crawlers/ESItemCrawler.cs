@@ -503,6 +503,7 @@ namespace BrivaRen {
                                 unprocessableQueueRecords.Count,
                                 configuration.IndexedTypeName),
                             LogSeverity.Warn);
+                        return documents;
                     }
                 }
             } while (documents.Count == 0);
