@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using ArasES_Models;
 using ElraBex;
 using MimeVio.Common.VO;
@@ -246,7 +246,7 @@ namespace Tests
                 listener.Prefixes.Add(url.ToString());
                 listener.Start();
                 string body = null;
-                var answer = Task.Run(() =>
+                var answer = new Thread(() =>
                 {
                     HttpListenerContext context = listener.GetContext();
                     body = new StreamReader(context.Request.InputStream).ReadToEnd();
@@ -254,8 +254,9 @@ namespace Tests
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 });
+                answer.Start();
                 Assert.Equal(1, new FileProcessorHelper(stands.Logger, stands.SolrUrl, "admin", "Secret-Hash", "db").AddFile(file, url));
-                answer.Wait();
+                answer.Join();
                 listener.Stop();
                 Assert.DoesNotContain("admin", body);
                 Assert.DoesNotContain("Secret-Hash", body);
