@@ -56,8 +56,7 @@ namespace BrivaRen
 			int internalThreadCount = _iPaging * _iThreadsCount;
 
 			// Get item types
-			List<string> lstItemTypes = new List<string>();
-			lstItemTypes = GetItemTypesList(workflowContext);
+			List<string> lstItemTypes = GetItemTypesList(workflowContext);
 			if (lstItemTypes.Count == 0)
 			{
 				workflowContext.WriteLogMsg("Depart", ArasES_TaskManager.AppConst.LogSeverity.Trace);
@@ -171,7 +170,7 @@ namespace BrivaRen
 			string sType = "";
 			if (solrDocs.Count > 0)
 			{
-				var type = (from x in (List<KeyValuePair<string, object>>)solrDocs.First().lstProperties where String.Equals(x.Key, "aes_doc_type") select x.Value).FirstOrDefault();
+				var type = (from x in solrDocs.First().lstProperties where String.Equals(x.Key, "aes_doc_type") select x.Value).FirstOrDefault();
 				sType = type != null ? type.ToString() : "";
 			}
 
@@ -198,14 +197,14 @@ namespace BrivaRen
 					Document itemUsersFromSolr = solrDocs.FirstOrDefault(x => x.EqualIds(itemUsersFromAras));
 					if (itemUsersFromSolr != null)
 					{
-						int iPatmissionFromSolr = Convert.ToInt32((from x in (List<KeyValuePair<string, object>>)itemUsersFromSolr.lstProperties where String.Equals(x.Key, "aes_can_disc") select x.Value).FirstOrDefault());
-						List<int> lstPermissionsToCalculate = (from p in (List<KeyValuePair<string, object>>)itemUsersFromAras.lstProperties
+						int iPatmissionFromSolr = Convert.ToInt32((from x in itemUsersFromSolr.lstProperties where String.Equals(x.Key, "aes_can_disc") select x.Value).FirstOrDefault());
+						List<int> lstPermissionsToCalculate = (from p in itemUsersFromAras.lstProperties
 															   where string.Equals(p.Key, "aes_can_disc")
 															   select int.Parse(p.Value.ToString())).ToList();
 						int iPermissionFromAras = UserGroupsStorage.Instance.GetGroupId(lstPermissionsToCalculate);
 						if (iPatmissionFromSolr != iPermissionFromAras)
 						{
-							((List<KeyValuePair<string, object>>)itemUsersFromSolr.lstProperties).Clear();
+							itemUsersFromSolr.lstProperties.Clear();
 							itemUsersFromSolr.AddProperty("aes_can_disc", iPermissionFromAras);
 							sbSolrDocs.Append(workflowContext.solrHelper.ResetPermissions(itemUsersFromSolr));
 						}
@@ -293,7 +292,7 @@ namespace BrivaRen
 					runtimeContext.WriteLogMsg(string.Format("Started adding {0} users to Solr.", UsersDocumentsToAddCount), AppConst.LogSeverity.Information);
 					foreach (Document item in UsersDocumentsListCopy)
 					{
-						runtimeContext.solrQueueHelper.UpdateSet(item.sId, (List<KeyValuePair<string, object>>)item.lstProperties);
+						runtimeContext.solrQueueHelper.UpdateSet(item.sId, item.lstProperties);
 					}
 
 					if (runtimeContext.solrQueueHelper.SendSolrUpdate())

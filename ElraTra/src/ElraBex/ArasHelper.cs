@@ -1316,7 +1316,7 @@ namespace ElraBex
             Helper.ThrowIfNull(ids, nameof(ids));
             Item itmIndexHandler = inn.newItem("Method", "ES_IndexHandler");
             itmIndexHandler.setProperty("itemType", indexedType);
-            itmIndexHandler.setProperty("ids", string.Join(",", string.Join(",", ids)));
+            itmIndexHandler.setProperty("ids", string.Join(",", ids));
             itmIndexHandler = applyItem(itmIndexHandler);
             return !isError(itmIndexHandler);
         }

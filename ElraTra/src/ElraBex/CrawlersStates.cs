@@ -198,7 +198,7 @@ namespace ElraBex
 		{
 			if (_dictCrawlers.ContainsKey(sCrawlerId))
 			{
-				CrawlerProperties valueToRemove = new CrawlerProperties();
+				CrawlerProperties valueToRemove;
 				_dictCrawlers.TryRemove(sCrawlerId, out valueToRemove);
 			}
 		}

@@ -75,7 +75,7 @@ namespace ElraBex
 				}
 				response = ServerMethods.UploadFileTika(
 					new Uri(fileProcessorUrl.ToString() + this.collectionName), document.sFilePath, document.sFileName, document.sId, document.sVaultId,
-					"ai_d_ss_", "content", (List<KeyValuePair<string, object>>)document.lstProperties, userLogin, userPasswordHash, db);
+					"ai_d_ss_", "content", document.lstProperties, userLogin, userPasswordHash, db);
 			}
 			catch (Exception exception)
 			{

@@ -774,7 +774,6 @@ namespace ElraBex
 
 		public int Count(string sQuery)
 		{
-			int result = 0;
 			try
 			{
 				return ServerMethods.Count(solrURL, sQuery);
@@ -782,7 +781,7 @@ namespace ElraBex
 			catch (Exception exception)
 			{
 				writeLogMsg(exception);
-				return result;
+				return 0;
 			}
 		}
 
@@ -805,7 +804,6 @@ namespace ElraBex
 
 		public Collection<string> QueryByField(string sFieldName, string sValue, int startIndex = 0, int maxCount = 100)
 		{
-			var results = new Collection<string>();
 			try
 			{
 				return ServerMethods.QueryByField(solrURL, sFieldName, sValue,
@@ -814,7 +812,7 @@ namespace ElraBex
 			catch (Exception exception)
 			{
 				writeLogMsg(exception);
-				return results;
+				return new Collection<string>();
 			}
 		}
 
@@ -884,7 +882,7 @@ namespace ElraBex
 				rootQueryParams.Add(facetFileTypeIds);
 			}
 
-			var resultedXml = (Item)ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams,
+			var resultedXml = ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams,
 				String.Empty, count, 0);
 			return getQueueRecords(resultedXml);
 		}
@@ -921,7 +919,7 @@ namespace ElraBex
 			facet.AddValue(IndexedQueueRecord.OperationTypes.Upgrade.ToString(), 0, true);
 			rootQueryParams.Add(facet);
 
-			var resultedXml = (Item)ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams,
+			var resultedXml = ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams,
 				String.Empty, count, 0);
 			return getQueueRecords(resultedXml);
 		}
@@ -955,7 +953,7 @@ namespace ElraBex
 
 			var sQuery = string.Format("{0}:[* TO NOW-{1}MINUTES]",
 				getQueuePropertySolrName("started_on"), processingTimeout);
-			var resultedXml = (Item)ServerMethods.AgentSearch(solrURL, sQuery, rootQueryParams, string.Empty, count, 0);
+			var resultedXml = ServerMethods.AgentSearch(solrURL, sQuery, rootQueryParams, string.Empty, count, 0);
 			return getQueueRecords(resultedXml);
 		}
 
@@ -997,7 +995,7 @@ namespace ElraBex
 			}
 			rootQueryParams.Add(facetIds);
 
-			var resultedXml = (Item)ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams, String.Empty, 100000, 0);
+			var resultedXml = ServerMethods.AgentSearch(solrURL, String.Empty, rootQueryParams, String.Empty, 100000, 0);
 			records = getQueueRecords(resultedXml);
 			return records;
 		}
