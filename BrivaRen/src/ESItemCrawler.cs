@@ -22,7 +22,7 @@ namespace BrivaRen {
             ItemTypes = new List<string>();
             Vaults = new List<string>();
             FileTypeIds = new List<string>();
-            ProcessingTimeout = 90;
+            ProcessingTimeout = DefaultProcessingTimeout;
             _iItemsCount = 0;
         }
 

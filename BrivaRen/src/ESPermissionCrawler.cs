@@ -226,12 +226,12 @@ namespace BrivaRen
 			do
 			{
 				runtimeContext.WriteLogMsg(string.Format("Started getting users from Solr."), AppConst.LogSeverity.Information);
-				Dictionary<string, int> users = ArasHelper.GetUsersFromItem(runtimeContext.solrQueueHelper.GetUsers(UsersStorage.Instance.QueueTypeFieldName, UsersStorage.Instance.CodeFieldName, 2000, startIndex), UsersStorage.Instance.CodeFieldName);
+				Dictionary<string, int> users = ArasHelper.GetUsersFromItem(runtimeContext.solrQueueHelper.GetUsers(UsersStorage.Instance.QueueTypeFieldName, UsersStorage.Instance.CodeFieldName, UsersStorage.Paging, startIndex), UsersStorage.Instance.CodeFieldName);
 				UsersReceivedCount = users.Count;
 				totalUsersReceived += UsersReceivedCount;
 				
 				runtimeContext.WriteLogMsg(string.Format("Received {0} users from Solr.", UsersReceivedCount), AppConst.LogSeverity.Information);
-				startIndex += 2000;
+				startIndex += UsersStorage.Paging;
 
 				foreach (KeyValuePair<string, int> user in users)
 				{
@@ -255,7 +255,7 @@ namespace BrivaRen
 			do
 			{
 				runtimeContext.WriteLogMsg(string.Format("Started getting users from Aras."), AppConst.LogSeverity.Information);
-				usersTotalList.AddRange(runtimeContext.arasHelper.GetUsers(pageNumber, 2000));
+				usersTotalList.AddRange(runtimeContext.arasHelper.GetUsers(pageNumber, UsersStorage.Paging));
 				UsersReceivedCount = usersTotalList.Count;
 				runtimeContext.WriteLogMsg(string.Format("Received {0} users from Aras.", UsersReceivedCount), AppConst.LogSeverity.Information);
 				usersAddedInDictionary = 0;

@@ -93,7 +93,7 @@ namespace BrivaRen
                                 //retry a failed file several times, then mark it for reindexing
                                 if (retryTracker.ContainsKey(item.sId))
                                 {
-                                    if (retryTracker[item.sId] < 5)
+                                    if (retryTracker[item.sId] < MaxCountOfRepeats)
                                     {
                                         retryTracker[item.sId]++;
                                         break;

@@ -384,7 +384,7 @@ namespace BrivaRen
             List<IndexedQueueRecord> queueItems;
             do
             {
-                queueItems = ctx.solrQueueHelper.GetOutdatedInProgressQueueRecords(90, paging);
+                queueItems = ctx.solrQueueHelper.GetOutdatedInProgressQueueRecords(DefaultProcessingTimeout, paging);
 
                 if (queueItems.Count > 0)
                 {
