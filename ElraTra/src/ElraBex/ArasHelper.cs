@@ -173,12 +173,12 @@ namespace ElraBex
             }
         }
 
-        public List<string> GetNonVersionableItemTypes(List<string> _lstItemTypes)
+        public List<string> GetNonVersionableItemTypes(List<string> lstItemTypes)
         {
             var lstNonVersionableItemTypes = new List<string>();
             Item itmItemTypes = inn.newItem("ItemType", "get");
             itmItemTypes.setProperty("is_versionable", "0");
-            itmItemTypes.setAttribute("where", string.Format(_sNonVersionableItemTypesPattern, string.Join("','", _lstItemTypes.Select(t => t == null ? t : t.Replace("'", "''")))));
+            itmItemTypes.setAttribute("where", string.Format(_sNonVersionableItemTypesPattern, string.Join("','", lstItemTypes.Select(t => t == null ? t : t.Replace("'", "''")))));
             itmItemTypes.setAttribute("select", "name");
             itmItemTypes = applyItem(itmItemTypes);
             isError(itmItemTypes);
@@ -460,10 +460,10 @@ namespace ElraBex
                         if (rootType != null)
                         {
                             //Reset on date time
-                            string s = itmConfiguration.getProperty("reset_on", "");
-                            if (!string.IsNullOrEmpty(s))
+                            string sResetOn = itmConfiguration.getProperty("reset_on", "");
+                            if (!string.IsNullOrEmpty(sResetOn))
                             {
-                                rootType.ResetOn = DateTime.Parse(i18context.ConvertNeutralToUtcDateTime(s, ArasUTCDateTimePattern)).ToUniversalTime();
+                                rootType.ResetOn = DateTime.Parse(i18context.ConvertNeutralToUtcDateTime(sResetOn, ArasUTCDateTimePattern)).ToUniversalTime();
                             }
 
                             for (int k = 0; k < childTypes.Count; k++)
@@ -517,9 +517,9 @@ namespace ElraBex
                 ItemTypeConfiguration itemTypeConfiguration = new ItemTypeConfiguration(itmItemType.getID(), itmItemType.getProperty("name"),
                     string.Equals(itmIndexedConfigurationType.getRelatedItem().getProperty("indexed_type", ""), sRootTypeId));
                 Item itmIndexedProperties = itmIndexedType.getRelationships("ES_IndexedProperty");
-                int iIndexdedPropertiesCount = itmIndexedProperties.getItemCount();
+                int iIndexedPropertiesCount = itmIndexedProperties.getItemCount();
                 StringBuilder sbPropertyNames = new StringBuilder();
-                for (int j = 0; j < iIndexdedPropertiesCount; j++)
+                for (int j = 0; j < iIndexedPropertiesCount; j++)
                 {
                     sbPropertyNames.AppendFormat("'{0}',", itmIndexedProperties.getItemByIndex(j).getProperty("property_name", string.Empty).Replace("'", "''"));
                 }
@@ -527,14 +527,14 @@ namespace ElraBex
                 itmProperties.setAttribute("select", "id,name,data_type,data_source");
                 itmProperties.setProperty("source_id", sItemTypeId);
                 itmProperties.setAttribute("where", string.Format(_sPropertyPattern, sbPropertyNames.ToString().TrimEnd(',')));
-                if (iIndexdedPropertiesCount > 0)
+                if (iIndexedPropertiesCount > 0)
                 {
                     itmProperties = applyItem(itmProperties);
                 }
 
                 if (!isError(itmProperties))
                 {
-                    for (int j = 0; j < iIndexdedPropertiesCount; j++)
+                    for (int j = 0; j < iIndexedPropertiesCount; j++)
                     {
                         Item itmIndexedProperty = itmIndexedProperties.getItemByIndex(j);
                         Item itmProperty = itmProperties.getItemsByXPath(string.Format(_sPropertyXPathPattern, Item.XPathResultItem, itmIndexedProperty.getProperty("property_name")));
@@ -691,8 +691,8 @@ namespace ElraBex
                 int realItemsCount = realItems.getItemCount();
                 for (int i = 0; i < realItemsCount; i++)
                 {
-                    Item itmFile = realItems.getItemByIndex(i);
-                    string id = itmFile.getID();
+                    Item itmRealItem = realItems.getItemByIndex(i);
+                    string id = itmRealItem.getID();
                     IndexedQueueRecord record = queueRecords.Find(
                         delegate (IndexedQueueRecord x)
                         {
@@ -705,8 +705,8 @@ namespace ElraBex
                             record.Id, record.IndexedType, record.RootType);
                         if (IsFileType(configuration.IndexedTypeName))
                         {
-                            document.sFileName = itmFile.getProperty("filename", string.Empty);
-                            document.sVaultId = itmFile.getRelationships()?.getItemByIndex(0)?.getRelatedItemID();
+                            document.sFileName = itmRealItem.getProperty("filename", string.Empty);
+                            document.sVaultId = itmRealItem.getRelationships()?.getItemByIndex(0)?.getRelatedItemID();
                             document.sFilePath = uris.ContainsKey(id) ? uris[id] : "";
                             string sFilename_ShortName = Utils.MapFieldName("filename_short", "String", true);
                             document.AddProperty(sFilename_ShortName, Path.GetFileNameWithoutExtension(document.sFileName));
@@ -723,11 +723,11 @@ namespace ElraBex
                             if (!string.Equals(property.sName, "id"))
                             {
                                 if (!property.bIsMLString)
-                                    foreach (var fieldWithValue in getProperty(itmFile, property))
+                                    foreach (var fieldWithValue in getProperty(itmRealItem, property))
                                         document.AddProperty(fieldWithValue.Key, fieldWithValue.Value);
                                 else
                                     foreach (var lang in _lstLanguages)
-                                        foreach (var fieldWithValue in getProperty(itmFile, property, lang))
+                                        foreach (var fieldWithValue in getProperty(itmRealItem, property, lang))
                                             document.AddProperty(fieldWithValue.Key, fieldWithValue.Value);
                             }
                         }
@@ -876,10 +876,10 @@ namespace ElraBex
                 string port = itmItem.getProperty("port", "");
                 string sVaultId = itmItem.getProperty("vault_id", "");
 
-                int iState;
-                if (!Int32.TryParse(itmItem.getProperty("instance_power", ""), out iState))
+                int iInstancePower;
+                if (!Int32.TryParse(itmItem.getProperty("instance_power", ""), out iInstancePower))
                 {
-                    iState = 0;
+                    iInstancePower = 0;
                 }
 
                 long lLastUpdate;
@@ -889,7 +889,7 @@ namespace ElraBex
                 }
                 if (!(string.IsNullOrEmpty(id) || string.IsNullOrEmpty(host) || string.IsNullOrEmpty(port) || string.IsNullOrEmpty(sVaultId)))
                 {
-                    lstResult.Add(new FileProcessor(id, host, port, sVaultId, iState, lLastUpdate));
+                    lstResult.Add(new FileProcessor(id, host, port, sVaultId, iInstancePower, lLastUpdate));
                 }
             }
             return lstResult;
@@ -904,11 +904,11 @@ namespace ElraBex
                 Item itmItem = itmResult.getItemByIndex(i);
 
                 string id = itmItem.getItemsByXPath("Relationships/Item[@type='Property' and name='id']").getProperty("value", "");
-                int iIndex = Helper.StringToInt32(itmItem.getItemsByXPath(string.Format("Relationships/Item[@type='Property' and name='{0}']", propertyName))
+                int iCode = Helper.StringToInt32(itmItem.getItemsByXPath(string.Format("Relationships/Item[@type='Property' and name='{0}']", propertyName))
                     .getProperty("value", ""), -1);
-                if (!(string.IsNullOrEmpty(id) || iIndex < 0))
+                if (!(string.IsNullOrEmpty(id) || iCode < 0))
                 {
-                    result.Add(id, iIndex);
+                    result.Add(id, iCode);
                 }
             }
             return result;
@@ -1349,12 +1349,12 @@ namespace ElraBex
                     {
                         if (!string.IsNullOrEmpty(sUserId))
                         {
-                            int iIndex = UsersStorage.Instance.GetCode(sUserId);
-                            if (iIndex == -1)
+                            int iCode = UsersStorage.Instance.GetCode(sUserId);
+                            if (iCode == -1)
                             {
-                                iIndex = UsersStorage.Instance.NewCode(sUserId);
+                                iCode = UsersStorage.Instance.NewCode(sUserId);
                             }
-                            resultDocument.AddProperty("aes_can_disc", iIndex);
+                            resultDocument.AddProperty("aes_can_disc", iCode);
                         }
                     }
                     result.Add(resultDocument);

@@ -54,7 +54,7 @@ namespace ElraBex
 		/// <summary>
 		/// Instance of sealed (static) crawlers states class.
 		/// </summary>
-		private static readonly CrawlersStates lazy = new CrawlersStates();
+		private static readonly CrawlersStates instance = new CrawlersStates();
 
 		/// <summary>
 		/// Global static thread safe dictonary for crawlers states manipulations.
@@ -108,7 +108,7 @@ namespace ElraBex
 		/// <summary>
 		/// Instance of sealed (static) crawlers states class.
 		/// </summary>
-		public static CrawlersStates Instance { get { return lazy; } }
+		public static CrawlersStates Instance { get { return instance; } }
 
 		/// <summary>
 		/// Creates an empty crawlers dictionary.

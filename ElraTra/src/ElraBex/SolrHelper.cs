@@ -409,17 +409,17 @@ namespace ElraBex
 					var existedNewProp = lstPropertiesValues.Find(x => string.Equals(x.Key, property.Key));
 					if (((existedNewProp.Key == null) && (existedNewProp.Value == null) && !lstAESFields.Contains(property.Key)))
 					{
-						XmlNode fieldNode1 = doc.CreateElement("field");
-						XmlAttribute nameAttr1 = doc.CreateAttribute("name");
-						nameAttr1.Value = property.Key;
-						fieldNode1.Attributes.Append(nameAttr1);
+						XmlNode nullFieldNode = doc.CreateElement("field");
+						XmlAttribute nullNameAttr = doc.CreateAttribute("name");
+						nullNameAttr.Value = property.Key;
+						nullFieldNode.Attributes.Append(nullNameAttr);
 						XmlAttribute updateAttr = doc.CreateAttribute("update");
 						updateAttr.Value = "set";
-						fieldNode1.Attributes.Append(updateAttr);
+						nullFieldNode.Attributes.Append(updateAttr);
 						XmlAttribute nullAttr = doc.CreateAttribute("null");
 						nullAttr.Value = "true";
-						fieldNode1.Attributes.Append(nullAttr);
-						childNode.AppendChild(fieldNode1);
+						nullFieldNode.Attributes.Append(nullAttr);
+						childNode.AppendChild(nullFieldNode);
 					}
 				}
 			}
@@ -432,10 +432,10 @@ namespace ElraBex
 					string sValue = propertyValue.Value.ToString();
 					if (!string.IsNullOrEmpty(sValue))
 					{
-						XmlNode fieldNode1 = doc.CreateElement("field");
-						XmlAttribute nameAttr1 = doc.CreateAttribute("name");
-						nameAttr1.Value = propertyValue.Key;
-						fieldNode1.Attributes.Append(nameAttr1);
+						XmlNode valueFieldNode = doc.CreateElement("field");
+						XmlAttribute valueNameAttr = doc.CreateAttribute("name");
+						valueNameAttr.Value = propertyValue.Key;
+						valueFieldNode.Attributes.Append(valueNameAttr);
 						XmlAttribute updateAttr = doc.CreateAttribute("update");
 						updateAttr.Value = sAction;
 
@@ -446,12 +446,12 @@ namespace ElraBex
 							bIsPropertyMultivalue = lstOldProperties.Contains(new KeyValuePair<string, object>(propertyValue.Key, sValue));
 						}
 
-						fieldNode1.Attributes.Append(updateAttr);
-						fieldNode1.InnerText = sValue;
+						valueFieldNode.Attributes.Append(updateAttr);
+						valueFieldNode.InnerText = sValue;
 						
 						if (!bIsPropertyMultivalue)
 						{					
-							childNode.AppendChild(fieldNode1);
+							childNode.AppendChild(valueFieldNode);
 						}
 					}
 				}
@@ -1088,8 +1088,8 @@ namespace ElraBex
 			}
 		}
 
-		[SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.Enum.TryParse<MimeVio_Models.IndexedQueueRecord+OperationTypes>(System.String,MimeVio_Models.IndexedQueueRecord+OperationTypes@)")]
-		[SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.Enum.TryParse<MimeVio_Models.IndexedQueueRecord+Statuses>(System.String,MimeVio_Models.IndexedQueueRecord+Statuses@)")]
+		[SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.Enum.TryParse<ArasES_Models.IndexedQueueRecord+OperationTypes>(System.String,ArasES_Models.IndexedQueueRecord+OperationTypes@)")]
+		[SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.Enum.TryParse<ArasES_Models.IndexedQueueRecord+Statuses>(System.String,ArasES_Models.IndexedQueueRecord+Statuses@)")]
 		private List<IndexedQueueRecord> getQueueRecords(Item responseItm)
 		{
 			var result = new List<IndexedQueueRecord>();

@@ -122,7 +122,7 @@ namespace ElraBex
         private ConcurrentStack<Document> usersDocuments;
         private SolrHelper solrQueueHelper;
         private int topCodeValue;
-        private readonly string fieldName;
+        private readonly string codeFieldName;
         private readonly string queueTypeFieldName;
 
         public string QueueTypeFieldName
@@ -132,12 +132,12 @@ namespace ElraBex
 
         public string CodeFieldName
         {
-            get { return fieldName; }
+            get { return codeFieldName; }
         }
 
         public UsersStorage()
         {
-            fieldName = MimeVio.Common.Utils.MapFieldName("code", "integer", false);
+            codeFieldName = MimeVio.Common.Utils.MapFieldName("code", "integer", false);
             queueTypeFieldName = MimeVio.Common.Utils.MapFieldName("queue_type", "string", false);
             users = new ConcurrentDictionary<string, int>();
             temporaryUsers = new ConcurrentDictionary<string, int>();
@@ -165,7 +165,7 @@ namespace ElraBex
                         newCode = users[id];
                         Document doc = new Document(id);
                         doc.AddProperty(queueTypeFieldName, "UserRecord");
-                        doc.AddProperty(fieldName, newCode);
+                        doc.AddProperty(codeFieldName, newCode);
                         result = solrQueueHelper.SendSolrUpdate(doc);
                         if (!result)
                         {
@@ -219,7 +219,7 @@ namespace ElraBex
                     code = temporaryUsers[id];
                     Document doc = new Document(id);
                     doc.AddProperty(queueTypeFieldName, "UserRecord");
-                    doc.AddProperty(fieldName, code);
+                    doc.AddProperty(codeFieldName, code);
                     usersDocuments.Push(doc);
                     return code;
                 }
