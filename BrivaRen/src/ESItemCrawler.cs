@@ -69,35 +69,35 @@ namespace BrivaRen {
             bIsRunning = true;
             bFinishedUpdate = true;
 
-            var sContext = (WorkflowContext)appContext;
-            sContext.workflowData.TryGetValue("id", out _sId);
-            sContext.WriteLogMsg("Enter", LogSeverity.Debug);
+            var context = (WorkflowContext)appContext;
+            context.workflowData.TryGetValue("id", out _sId);
+            context.WriteLogMsg("Enter", LogSeverity.Debug);
 
-            CheckSolrConnection(sContext);
+            CheckSolrConnection(context);
             if (!bIsRunning) {
-                sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                context.WriteLogMsg("Depart", LogSeverity.Debug);
                 bFinishedUpdate = false;
                 return bFinishedUpdate;
             }
 
-            var p = string.Empty;
-            sContext.workflowData.TryGetValue("paging", out p);
-            _iPaging = int.Parse(p);
+            var value = string.Empty;
+            context.workflowData.TryGetValue("paging", out value);
+            _iPaging = int.Parse(value);
 
-            sContext.workflowData.TryGetValue("threads_count", out p);
-            _iThreadsCount = int.Parse(p);
+            context.workflowData.TryGetValue("threads_count", out value);
+            _iThreadsCount = int.Parse(value);
 
             var iMaxItemsCount = _iPaging * _iThreadsCount;
 
             // Get configured Item types
-            ItemTypes = GetItemTypesList(sContext);
-            Vaults = GetVaultsList(sContext);
-            ProcessingTimeout = GetProcessingTimeout(sContext);
+            ItemTypes = GetItemTypesList(context);
+            Vaults = GetVaultsList(context);
+            ProcessingTimeout = GetProcessingTimeout(context);
 
-            FileTypeIds = sContext.arasHelper.GetFileTypeIds(GetFileTypesList(sContext));
+            FileTypeIds = context.arasHelper.GetFileTypeIds(GetFileTypesList(context));
 
             if (!AreListReady) {
-                sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                context.WriteLogMsg("Depart", LogSeverity.Debug);
                 bFinishedUpdate = true;
                 return bFinishedUpdate;
             }
@@ -109,25 +109,25 @@ namespace BrivaRen {
             do {
                 _iItemsCount = 0;
 
-                foreach (var itemTypesConfig in sContext.searchConfiguration.lstUniqueConfiguration) {
+                foreach (var itemTypesConfig in context.searchConfiguration.lstUniqueConfiguration) {
                     if (!IsItemTypeCorrect(ItemTypes, itemTypesConfig.IndexedTypeName)) {
                         continue;
                     }
 
                     if (!bIsRunning) {
-                        sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                        context.WriteLogMsg("Depart", LogSeverity.Debug);
                         bFinishedUpdate = false;
                         return bFinishedUpdate;
                     }
 
                     var itemsToLoad = GetItemsToLoad(
                         itemTypesConfig,
-                        sContext.searchConfiguration.IsRootItemType(itemTypesConfig.IndexedTypeName),
+                        context.searchConfiguration.IsRootItemType(itemTypesConfig.IndexedTypeName),
                         FileTypeIds,
                         iMaxItemsCount - _iItemsCount);
 
                     if (itemsToLoad.Count > 0) {
-                        sContext.WriteLogMsg(
+                        context.WriteLogMsg(
                             $"Received from Aras {itemsToLoad.Count} items of type {itemTypesConfig.IndexedTypeName} (operation 'Add').");
 
                         itemsToUpdate.AddRange(itemsToLoad);
@@ -143,7 +143,7 @@ namespace BrivaRen {
                     }
 
                     if (!bIsRunning) {
-                        sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                        context.WriteLogMsg("Depart", LogSeverity.Debug);
                         bFinishedUpdate = false;
                         return bFinishedUpdate;
                     }
@@ -156,7 +156,7 @@ namespace BrivaRen {
                     if (rootItemsToAdd.Count > 0) {
                         itemsToAddRoot.AddRange(rootItemsToAdd);
 
-                        sContext.WriteLogMsg(
+                        context.WriteLogMsg(
                             string.Format(
                                 GetItemsFromQueueMessage,
                                 rootItemsToAdd.Count,
@@ -173,7 +173,7 @@ namespace BrivaRen {
                     }
 
                     if (!bIsRunning) {
-                        sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                        context.WriteLogMsg("Depart", LogSeverity.Debug);
                         bFinishedUpdate = false;
                         return bFinishedUpdate;
                     }
@@ -186,7 +186,7 @@ namespace BrivaRen {
                     if (itemsToDelete.Count > 0) {
                         this.itemsToDelete.AddRange(itemsToDelete);
 
-                        sContext.WriteLogMsg(
+                        context.WriteLogMsg(
                             string.Format(
                                 GetItemsFromQueueMessage,
                                 itemsToDelete.Count,
@@ -204,7 +204,7 @@ namespace BrivaRen {
                     }
 
                     if (!bIsRunning) {
-                        sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                        context.WriteLogMsg("Depart", LogSeverity.Debug);
                         bFinishedUpdate = false;
                         return bFinishedUpdate;
                     }
@@ -217,7 +217,7 @@ namespace BrivaRen {
                     if (rootItemsToDelete.Count > 0) {
                         itemsToDeleteRoot.AddRange(rootItemsToDelete);
 
-                        sContext.WriteLogMsg(
+                        context.WriteLogMsg(
                             string.Format(
                                 GetItemsFromQueueMessage,
                                 rootItemsToDelete.Count,
@@ -239,7 +239,7 @@ namespace BrivaRen {
                 StateLog.Instance.Add(_sId, _iDashboardCountToProcess, _iDashboardCountOfProcessed);
 
                 if (!bIsRunning) {
-                    sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                    context.WriteLogMsg("Depart", LogSeverity.Debug);
                     bFinishedUpdate = false;
                     return bFinishedUpdate;
                 }
@@ -250,7 +250,7 @@ namespace BrivaRen {
                 itemsToIndex.AddRange(itemsToUpdate);
 
                 if (!bIsRunning) {
-                    sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                    context.WriteLogMsg("Depart", LogSeverity.Debug);
                     bFinishedUpdate = false;
                     return bFinishedUpdate;
                 }
@@ -260,13 +260,13 @@ namespace BrivaRen {
                 if (itemsToIndex.Count > 0) {
                     lstQueueRecordsToUpdate.AddRange(createQueueRecordsToUpdate(itemsToIndex));
 
-                    sContext.solrQueueHelper.UpdateQueueRecords(lstQueueRecordsToUpdate);
-                    sContext.solrQueueHelper.SendSolrUpdate();
+                    context.solrQueueHelper.UpdateQueueRecords(lstQueueRecordsToUpdate);
+                    context.solrQueueHelper.SendSolrUpdate();
 
                     startProcessing(itemsToIndex, onItemsAddCallback);
                     waitForProcessingCompletion();
 
-                    sContext.WriteLogMsg(
+                    context.WriteLogMsg(
                         string.Format(
                             _sAddedItemsMessage,
                             itemsToIndex.Count),
@@ -279,7 +279,7 @@ namespace BrivaRen {
                 }
 
                 if (!bIsRunning) {
-                    sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                    context.WriteLogMsg("Depart", LogSeverity.Debug);
                     bFinishedUpdate = false;
                     return bFinishedUpdate;
                 }
@@ -287,7 +287,7 @@ namespace BrivaRen {
                 itemsToIndex.AddRange(itemsToDelete);
 
                 if (!bIsRunning) {
-                    sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                    context.WriteLogMsg("Depart", LogSeverity.Debug);
                     bFinishedUpdate = false;
                     return bFinishedUpdate;
                 }
@@ -297,12 +297,12 @@ namespace BrivaRen {
                 if (itemsToIndex.Count > 0) {
                     lstQueueRecordsToUpdate.AddRange(createQueueRecordsToUpdate(itemsToIndex));
 
-                    sContext.solrQueueHelper.UpdateQueueRecords(lstQueueRecordsToUpdate);
-                    sContext.solrQueueHelper.SendSolrUpdate();
+                    context.solrQueueHelper.UpdateQueueRecords(lstQueueRecordsToUpdate);
+                    context.solrQueueHelper.SendSolrUpdate();
 
                     startProcessing(itemsToIndex, onItemsDeleteCallback);
                     waitForProcessingCompletion();
-                    sContext.WriteLogMsg(
+                    context.WriteLogMsg(
                         string.Format(
                             _sRemovedItemsMessage,
                             itemsToIndex.Count),
@@ -315,14 +315,14 @@ namespace BrivaRen {
                 }
             } while (_iItemsCount > 0);
 
-            sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+            context.WriteLogMsg("Depart", LogSeverity.Debug);
             bIsRunning = false;
             return bFinishedUpdate;
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
         protected virtual void onItemsAddCallback(List<Document> items, int threadIndex, int indexOfLastItem) {
-            var sContext = (WorkflowContext)appContext;
+            var context = (WorkflowContext)appContext;
 
             if (!bIsRunning) {
                 bFinishedUpdate = false;
@@ -330,13 +330,13 @@ namespace BrivaRen {
             }
 
             // Select non-versionable Ids to check if we have such items indexed
-            var lstCheckIds = items.Where(item => sContext.searchConfiguration.lstNonVersionableItemTypes.Contains(item.sType)
+            var lstCheckIds = items.Where(item => context.searchConfiguration.lstNonVersionableItemTypes.Contains(item.sType)
                                                   && !ArasHelper.IsFileType(item.sType)
                                                   && !isRootOperation(item))
                                    .Select(item => item.sId)
                                    .ToList();
 
-            var lstIndexedItems = sContext.arasHelper.GetDocPropValues(sContext.solrHelper.GetSolrDocuments(lstCheckIds));
+            var lstIndexedItems = context.arasHelper.GetDocPropValues(context.solrHelper.GetSolrDocuments(lstCheckIds));
 
             // For versionable items create empty list of properties
             var lstEmptyProperties = new List<KeyValuePair<string, object>>();
@@ -361,7 +361,7 @@ namespace BrivaRen {
                 }
             }
 
-            var bSendSolrUpdate = sContext.solrHelper.SendSolrUpdate(documents);
+            var bSendSolrUpdate = context.solrHelper.SendSolrUpdate(documents);
 
             if (bSendSolrUpdate) {
                 IndexLog.Instance.RemoveIndexedQueueRecords(items);
@@ -374,7 +374,7 @@ namespace BrivaRen {
                 _iDashboardCountToProcess -= iSkippableItems;
             }
 
-            sContext.WriteLogMsg(
+            context.WriteLogMsg(
                 string.Format(
                     sFinishedMessage,
                     _sId,
@@ -388,8 +388,8 @@ namespace BrivaRen {
         }
 
         private void onItemsDeleteCallback(List<Document> items, int threadIndex, int indexOfLastItem) {
-            var sContext = (WorkflowContext)appContext;
-            sContext.WriteLogMsg("Started", LogSeverity.Info);
+            var context = (WorkflowContext)appContext;
+            context.WriteLogMsg("Started", LogSeverity.Info);
 
             var iSkippableItems = 0;
             if (!bIsRunning) {
@@ -411,8 +411,8 @@ namespace BrivaRen {
                 }
             }
 
-            var bSendOperationSuccess = sContext.solrHelper.SendSolrUpdate(rootDocumentsToDelete)
-                & sContext.solrHelper.SendSolrDelete(versionableDocumentsToDelete);
+            var bSendOperationSuccess = context.solrHelper.SendSolrUpdate(rootDocumentsToDelete)
+                & context.solrHelper.SendSolrDelete(versionableDocumentsToDelete);
 
             if (bSendOperationSuccess) {
                 IndexLog.Instance.RemoveIndexedQueueRecords(items);
@@ -425,7 +425,7 @@ namespace BrivaRen {
                 _iDashboardCountToProcess -= iSkippableItems;
             }
 
-            sContext.WriteLogMsg(
+            context.WriteLogMsg(
                 string.Format(
                     sFinishedMessage,
                     _sId,
@@ -549,9 +549,9 @@ namespace BrivaRen {
         }
 
         private string deleteItem(Document item) {
-            var sContext = (WorkflowContext)appContext;
+            var context = (WorkflowContext)appContext;
 
-            return !isRootOperation(item) ? sContext.solrHelper.Delete(item) : sContext.solrHelper.DeleteRoot(item);
+            return !isRootOperation(item) ? context.solrHelper.Delete(item) : context.solrHelper.DeleteRoot(item);
         }
 
         [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]

@@ -53,7 +53,7 @@ namespace BrivaRen
 			workflowContext.workflowData.TryGetValue("threads_count", out value);
 			_iThreadsCount = Int32.Parse(value);
 
-			int internalThreadCount = _iPaging * _iThreadsCount;
+			int maxItemsCount = _iPaging * _iThreadsCount;
 
 			// Get item types
 			List<string> lstItemTypes = GetItemTypesList(workflowContext);
@@ -85,13 +85,13 @@ namespace BrivaRen
 						return bFinishedUpdate;
 					}
 
-					workflowContext.WriteLogMsg(String.Format("Search in Solr {0} items of type {1} (start index {2}).", internalThreadCount, itemType, totalItemsReceived), ArasES_TaskManager.AppConst.LogSeverity.Information);
+					workflowContext.WriteLogMsg(String.Format("Search in Solr {0} items of type {1} (start index {2}).", maxItemsCount, itemType, totalItemsReceived), ArasES_TaskManager.AppConst.LogSeverity.Information);
 					List<KeyValuePair<string, string>> sqPropertiesValues = new List<KeyValuePair<string, string>>
 					{
 						new KeyValuePair<string, string>("aes_doc_type", itemType)
 					};
-					List<Document> lstUsersFromSolr = workflowContext.arasHelper.GetDocPropValues(workflowContext.solrHelper.GetSolrDocuments("", sqPropertiesValues, string.Format("id,{0},{1}", "aes_doc_type", "aes_can_disc"), internalThreadCount, totalItemsReceived));
-					receivedItemsCount = lstUsersFromSolr.Count;
+					List<Document> lstDocumentsFromSolr = workflowContext.arasHelper.GetDocPropValues(workflowContext.solrHelper.GetSolrDocuments("", sqPropertiesValues, string.Format("id,{0},{1}", "aes_doc_type", "aes_can_disc"), maxItemsCount, totalItemsReceived));
+					receivedItemsCount = lstDocumentsFromSolr.Count;
 					if (receivedItemsCount > 0)
 					{
 						workflowContext.WriteLogMsg(String.Format("Found in Solr {0} items of type {1} (start index {2}).", receivedItemsCount, itemType, totalItemsReceived), ArasES_TaskManager.AppConst.LogSeverity.Information);
@@ -101,7 +101,7 @@ namespace BrivaRen
 						StateLog.Instance.Add(_sId, _iDashboardCountToProcess, _iDashboardCountOfProcessed);
 						workflowContext.WriteLogMsg(String.Format("Started updating permissions for {0} items of type {1} in Solr.", receivedItemsCount, itemType), ArasES_TaskManager.AppConst.LogSeverity.Information);
 
-						startProcessing(lstUsersFromSolr, onItemsAddCallback);
+						startProcessing(lstDocumentsFromSolr, onItemsAddCallback);
 						waitForProcessingCompletion();
 						workflowContext.WriteLogMsg(String.Format("Finished updating permissions for {0} items of type {1} in Solr.", receivedItemsCount, itemType), ArasES_TaskManager.AppConst.LogSeverity.Information);
 					}
@@ -197,12 +197,12 @@ namespace BrivaRen
 					Document itemUsersFromSolr = solrDocs.FirstOrDefault(x => x.EqualIds(itemUsersFromAras));
 					if (itemUsersFromSolr != null)
 					{
-						int iPatmissionFromSolr = Convert.ToInt32((from x in itemUsersFromSolr.lstProperties where String.Equals(x.Key, "aes_can_disc") select x.Value).FirstOrDefault());
+						int iPermissionFromSolr = Convert.ToInt32((from x in itemUsersFromSolr.lstProperties where String.Equals(x.Key, "aes_can_disc") select x.Value).FirstOrDefault());
 						List<int> lstPermissionsToCalculate = (from p in itemUsersFromAras.lstProperties
 															   where string.Equals(p.Key, "aes_can_disc")
 															   select int.Parse(p.Value.ToString())).ToList();
 						int iPermissionFromAras = UserGroupsStorage.Instance.GetGroupId(lstPermissionsToCalculate);
-						if (iPatmissionFromSolr != iPermissionFromAras)
+						if (iPermissionFromSolr != iPermissionFromAras)
 						{
 							itemUsersFromSolr.lstProperties.Clear();
 							itemUsersFromSolr.AddProperty("aes_can_disc", iPermissionFromAras);
@@ -318,13 +318,13 @@ namespace BrivaRen
 			if (listUserGroups.Any())
 			{
 				// Calculate obsolete user groups
-				int iOldStartIndex = 0;
+				int iStartIndex = 0;
 				do
 				{
-					int currentCount = (listUserGroups.Count - iOldStartIndex) > pageSize ? pageSize : (listUserGroups.Count - iOldStartIndex);
-					lstObsoleteUserGroups.AddRange(workflowContext.solrHelper.GetObsoleteUserGroups(listUserGroups.GetRange(iOldStartIndex, currentCount)));
-					iOldStartIndex += currentCount;
-				} while (iOldStartIndex < listUserGroups.Count);
+					int currentCount = (listUserGroups.Count - iStartIndex) > pageSize ? pageSize : (listUserGroups.Count - iStartIndex);
+					lstObsoleteUserGroups.AddRange(workflowContext.solrHelper.GetObsoleteUserGroups(listUserGroups.GetRange(iStartIndex, currentCount)));
+					iStartIndex += currentCount;
+				} while (iStartIndex < listUserGroups.Count);
 
 				// Remove obsolete user groups in storage and Solr
 				UserGroupsStorage.Instance.RemoveUserGroups(lstObsoleteUserGroups);

@@ -24,33 +24,33 @@ namespace BrivaRen {
             bIsRunning = true;
             bFinishedUpdate = true;
 
-            var sContext = (WorkflowContext)appContext;
-            sContext.workflowData.TryGetValue("id", out _sId);
-            sContext.WriteLogMsg("Enter", LogSeverity.Debug);
+            var context = (WorkflowContext)appContext;
+            context.workflowData.TryGetValue("id", out _sId);
+            context.WriteLogMsg("Enter", LogSeverity.Debug);
 
-            CheckSolrConnection(sContext);
+            CheckSolrConnection(context);
             if (!bIsRunning) {
-                sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                context.WriteLogMsg("Depart", LogSeverity.Debug);
                 bFinishedUpdate = false;
                 return bFinishedUpdate;
             }
 
-            foreach (var sTypeName in sContext.searchConfiguration.lstNonRootItemTypes) {
+            foreach (var sTypeName in context.searchConfiguration.lstNonRootItemTypes) {
                 if (!bIsRunning) {
-                    sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+                    context.WriteLogMsg("Depart", LogSeverity.Debug);
                     bFinishedUpdate = false;
                     return bFinishedUpdate;
                 }
 
                 if (!ArasHelper.IsFileType(sTypeName)) {
-                    var iRemoved = sContext.solrHelper.RemoveItemsWithoutRoot(sTypeName);
+                    var iRemoved = context.solrHelper.RemoveItemsWithoutRoot(sTypeName);
                     if (iRemoved > 0) {
-                        sContext.WriteLogMsg(string.Format(_sRemovedItemsMessage, iRemoved, sTypeName));
+                        context.WriteLogMsg(string.Format(_sRemovedItemsMessage, iRemoved, sTypeName));
                     }
                 }
             }
 
-            sContext.WriteLogMsg("Depart", LogSeverity.Debug);
+            context.WriteLogMsg("Depart", LogSeverity.Debug);
             bIsRunning = false;
             return bFinishedUpdate;
         }

@@ -56,13 +56,13 @@ namespace BrivaRen
                 foreach (var itemGroup in groupedByVault)
                 {
                     //Get items that haven't been processed yet
-                    var items2process = itemGroup.Where(
+                    var itemsToProcess = itemGroup.Where(
                         itm => !processedItemIds.Contains(itm.sQueueId));
 
                     success = true;
 
                     //Add each file separately, so we can control if quota for the File processor has been filled
-                    foreach (var item in items2process)
+                    foreach (var item in itemsToProcess)
                     {
                         if (!isRootOperation(item))
                         {

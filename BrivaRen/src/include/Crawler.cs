@@ -109,38 +109,38 @@ namespace BrivaRen
 			int iStartIndex = 0;
 			while (iStartIndex < items.Count)
 			{
-				int iOldCount;
+				int iCount;
 				if (iStartIndex + _iPaging < items.Count)
 				{
-					iOldCount = _iPaging;
+					iCount = _iPaging;
 				}
 				else
 				{
-					iOldCount = items.Count - iStartIndex;
+					iCount = items.Count - iStartIndex;
 				}
 
 				if (_lstThreads.Count < _iThreadsCount)
 				{
 					// The thread is not outside the limits
-					Thread objThread = startNewThread(onThreadStartCallback, items, iStartIndex, iOldCount, _lstThreads.Count + 1);
+					Thread objThread = startNewThread(onThreadStartCallback, items, iStartIndex, iCount, _lstThreads.Count + 1);
 					_lstThreads.Add(objThread);
-					iStartIndex += iOldCount;
+					iStartIndex += iCount;
 				}
 				else
 				{
 					// Check if a thread is not running
-					bool isAllThreadsAreRunning = false;
+					bool isThreadStarted = false;
 					for (int i = 0; i < _lstThreads.Count; i++)
 					{
 						if (Equals(_lstThreads[i].ThreadState, ThreadState.Stopped))
 						{
-							_lstThreads[i] = startNewThread(onThreadStartCallback, items, iStartIndex, iOldCount, i + 1);
-							iStartIndex += iOldCount;
-							isAllThreadsAreRunning = true;
+							_lstThreads[i] = startNewThread(onThreadStartCallback, items, iStartIndex, iCount, i + 1);
+							iStartIndex += iCount;
+							isThreadStarted = true;
 							break;
 						}
 					}
-					if (!isAllThreadsAreRunning)
+					if (!isThreadStarted)
 					{
 						AppSleep.ForSeconds(CheckThreadPeriod);
 					}
@@ -187,18 +187,18 @@ namespace BrivaRen
 
 			ArasHelper anArasHelper = ((RuntimeContext)appContext).arasHelper;
 			CrawlersStates crawlersStates = ((RuntimeContext)appContext).crawlersStates;
-			bool _checkCrawlerState = true;
+			bool bCheckCrawlerState = true;
 
-			while (_checkCrawlerState == true)
+			while (bCheckCrawlerState == true)
 			{
-				_checkCrawlerState = false;
+				bCheckCrawlerState = false;
 				String sCrawlerState = crawlersStates.Get(_sId);
 
 				switch (sCrawlerState)
 				{
 				case "Pause":
 					{
-						_checkCrawlerState = true;
+						bCheckCrawlerState = true;
 						AppSleep.ForSeconds(CheckCrawlerStatePeriod);
 						continue;
 					}
@@ -331,10 +331,10 @@ namespace BrivaRen
 		protected static int GetProcessingTimeout(WorkflowContext workflowContext)
 		{
 			int processingTimeout;
-			string _processingTimeout;
-			workflowContext.workflowData.TryGetValue("ProcessingTimeout", out _processingTimeout);
+			string sProcessingTimeout;
+			workflowContext.workflowData.TryGetValue("ProcessingTimeout", out sProcessingTimeout);
 
-			if (!String.IsNullOrEmpty(_processingTimeout) && Int32.TryParse(_processingTimeout, out processingTimeout))
+			if (!String.IsNullOrEmpty(sProcessingTimeout) && Int32.TryParse(sProcessingTimeout, out processingTimeout))
 			{
 				return processingTimeout;
 			}
