@@ -48,13 +48,13 @@ namespace ArasES_TaskManager
             var fileProcessorHelper = new FileProcessorHelper(_logger, sSolrUrl, _sLogin, _sPasswordHash, _sDatabase);
             FileProcessorsStorage.Instance.Reload(new SolrHelper(_logger, sSolrUrl), fileProcessorHelper);
 
-            // the shared storages keep a Solr helper of their own, which no crawler's start replaces
+            // the shared storages keep a Solr helper of their own, made anew only when the Solr URL changes;
+            // UsersStorage gets its helper from the permission crawler, which alone uses it
             if (sSolrUrl != _sSolrUrl)
             {
                 _sSolrUrl = sSolrUrl;
                 var storageHelper = new SolrHelper(_logger, sSolrUrl);
                 IndexLog.Instance.Init(storageHelper);
-                UsersStorage.Instance.Init(storageHelper);
                 UserGroupsStorage.Instance.Init(storageHelper);
             }
 
